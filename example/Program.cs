@@ -9,7 +9,7 @@ static class Startup
     [StartupSequence(StartupSequenceAttribute.HighPriority)]
     static void ReadSettings() => Console.WriteLine("1. settings read");
 
-    [StartupSequence(50)]
+    [StartupSequence(50, "Opening the cache")]
     static async Task OpenCache()
     {
         await Task.Delay(100);

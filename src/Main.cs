@@ -124,6 +124,8 @@ namespace Mirinex.StartupSequenceRunner
 
                 ct.ThrowIfCancellationRequested();
 
+                if (!string.IsNullOrEmpty(methodToRun.Value.TextToLog))
+                    logger.Info("{text:l}", methodToRun.Value.TextToLog);
                 logger.Debug("Executing {Type}.{method}() ...", method.DeclaringType!.FullName,method.Name);
                 // The timer covers both the invocation and the await of any returned awaitable.
                 var sw = new StopWatchEx();

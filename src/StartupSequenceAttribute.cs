@@ -24,6 +24,11 @@ namespace Mirinex.StartupSequenceRunner
         private readonly string _textToLog = string.Empty;
 
         /// <summary>
+        /// Text that the runner logs when the method starts; empty when none was given.
+        /// </summary>
+        public string TextToLog => _textToLog;
+
+        /// <summary>
         /// Priorita volání metody v sekvenci. Metody s vyšší prioritou jsou volány dříve. Obvykle v rozmezí 0 až 100.
         /// </summary>
         public int Priority { get; init; } = 0;

@@ -46,6 +46,14 @@ public class RunnerTests
     }
 
     [Fact]
+    public async Task TextToLog_IsLoggedWhenTheStepStarts()
+    {
+        var log = await RunCapturingLog(() => Main.CallStartupSequenceMethodsAsync(false));
+
+        Assert.Matches(@"Opening the cache\s+.*Executing \S*Sync", log);
+    }
+
+    [Fact]
     public async Task ContinueOnError_LogsAndSkipsFailingSteps()
     {
         var log = await RunCapturingLog(() => Main.CallStartupSequenceMethodsAsync(false, continueOnError: true));

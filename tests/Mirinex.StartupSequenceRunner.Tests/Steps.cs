@@ -13,7 +13,7 @@ public static class Steps
     public static bool FailSync;
     public static CancellationTokenSource? CancelSource;
 
-    [StartupSequence(100)]
+    [StartupSequence(100, "Opening the cache")]
     public static void Sync() => Ran.Add("Sync");
 
     [StartupSequence(10, Priority = 90)]
