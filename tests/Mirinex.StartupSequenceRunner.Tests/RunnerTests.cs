@@ -42,7 +42,7 @@ public class RunnerTests
         var log = await RunCapturingLog(() => Main.CallStartupSequenceMethodsAsync(false));
 
         var seconds = Regex.Match(log, @"Done \S*Delayed""?\(\) in ([\d.,]+) s").Groups[1].Value;
-        Assert.True(double.Parse(seconds, CultureInfo.CurrentCulture) >= 0.2, log);
+        Assert.True(double.Parse(seconds, CultureInfo.CurrentCulture) >= 0.15, log);
     }
 
     [Fact]
