@@ -370,10 +370,10 @@ namespace Mirinex.StartupSequenceRunner
         internal static void ExecuteMethod(MemberInfo method)
         {
 
-            // Looks the method up again by name on ReflectedType with public static binding and no
-            // arguments. A non-public method is therefore not found, and overloads are chosen by
-            // the binder against an empty argument list.
-            method.ReflectedType!.InvokeMember(method.Name, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod,
+            // Looks the method up again by name on ReflectedType with public and non-public static
+            // binding, as GetAvailableControlledStartMethods collects both, and no arguments.
+            // Overloads are chosen by the binder against an empty argument list.
+            method.ReflectedType!.InvokeMember(method.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.InvokeMethod,
                 null, null, null);
         }
         /// <summary>
@@ -384,7 +384,7 @@ namespace Mirinex.StartupSequenceRunner
         {
             // Same lookup, but the binder picks the overload that fits the given arguments;
             // passing none behaves like ExecuteMethod.
-            method.ReflectedType!.InvokeMember(method.Name, BindingFlags.Public | BindingFlags.Static | BindingFlags.InvokeMethod,
+            method.ReflectedType!.InvokeMember(method.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.InvokeMethod,
                 null, null, parameters);
         }
     }
