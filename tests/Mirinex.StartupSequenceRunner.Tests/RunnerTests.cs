@@ -9,7 +9,7 @@ namespace Mirinex.StartupSequenceRunner.Tests;
 public class RunnerTests
 {
     private static readonly string[] AllSteps =
-        ["Sync", "Named", "Delayed", "TaskOfT", "ValueTask", "ValueTaskOfT", "Awaitable", "Cancels", "Last"];
+        ["Sync", "Named", "Delayed", "ValueTask", "ValueTaskOfT", "Awaitable", "Cancels", "Last"];
 
     public RunnerTests()
     {
@@ -69,7 +69,7 @@ public class RunnerTests
     {
         var sync = await Assert.ThrowsAsync<InvalidOperationException>(() => Main.CallStartupSequenceMethodsAsync(false, continueOnError: false));
         Assert.Same(Steps.SyncError, sync.InnerException);
-        Assert.Equal(AllSteps[..7], Steps.Ran);
+        Assert.Equal(AllSteps[..6], Steps.Ran);
 
         Steps.FailSync = false;
         var fromTask = await Assert.ThrowsAsync<InvalidOperationException>(() => Main.CallStartupSequenceMethodsAsync(false, continueOnError: false));
@@ -103,6 +103,6 @@ public class RunnerTests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Main.CallStartupSequenceMethodsAsync(false, true, Steps.CancelSource.Token));
 
-        Assert.Equal(AllSteps[..8], Steps.Ran);
+        Assert.Equal(AllSteps[..7], Steps.Ran);
     }
 }

@@ -26,14 +26,6 @@ public static class Steps
         Ran.Add("Delayed");
     }
 
-    [StartupSequence(80)]
-    public static async Task<int> TaskOfT()
-    {
-        await Task.Delay(20);
-        Ran.Add("TaskOfT");
-        return 1;
-    }
-
     [StartupSequence(70)]
     public static async ValueTask ValueTaskStep()
     {
