@@ -37,14 +37,11 @@ namespace Mirinex.StartupSequenceRunner
         /// <returns></returns>
         internal static List<(string, string)> GetClassesWithAttribute(Type attributeType, bool includedUnloadedOnDisk)
         {
-            var targetAttr = attributeType;
-            // These tuple element names differ from those of the disk scan, but tuple conversions
-            // ignore names, so the disk list can replace this list directly.
-            var results = new List<(string AssemblyName, string TypeName)>();
+            var results = new List<(string AssemblyPath, string TypeFullName)>();
 
             // Disk scan
             if (includedUnloadedOnDisk)
-                results = FindTypesWithAttribute(targetAttr).ToList();
+                results = FindTypesWithAttribute(attributeType).ToList();
 
             // 1) Načti všechny typy ze všech sestavení (bezpečně)
             var allTypes = AppDomain.CurrentDomain.GetAssemblies()
@@ -56,21 +53,21 @@ namespace Mirinex.StartupSequenceRunner
                     // ReflectionTypeLoadException still carries the ones that loaded, with nulls
                     // for the failures. Those nulls are filtered out so that one broken type does
                     // not hide the rest of the assembly.
-                    try { return a.GetTypes().Where(m => !results.Any(r => r.TypeName.Equals(m.FullName, StringComparison.Ordinal))); }
-                    catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null)!.Where(m => !results.Any(r => r.TypeName.Equals(m.FullName, StringComparison.Ordinal))); }
+                    try { return a.GetTypes().Where(m => !results.Any(r => r.TypeFullName.Equals(m.FullName, StringComparison.Ordinal))); }
+                    catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null)!.Where(m => !results.Any(r => r.TypeFullName.Equals(m.FullName, StringComparison.Ordinal))); }
                 })!
                 .ToArray();
 
             // 2) Vyfiltruj jen ty typy, které mají tento atribut
             var decorated = allTypes
-                .Where(t => t.GetCustomAttributes(targetAttr, inherit: true).Any())
+                .Where(t => t.GetCustomAttributes(attributeType, inherit: true).Any())
                 .ToList();
             // Unlike the disk scan, GetCustomAttributes with inherit: true also matches classes
             // that only inherit the attribute from a base class. A full name already present is
             // skipped, so a type with the same full name loaded twice yields one entry, for the
             // first assembly seen.
             foreach (var t in decorated)
-                if (!results.Any(m => m.TypeName.Equals(t.FullName ?? t.Name, StringComparison.Ordinal)))
+                if (!results.Any(m => m.TypeFullName.Equals(t.FullName ?? t.Name, StringComparison.Ordinal)))
                     results.Add((t.Assembly.Location, t.FullName ?? t.Name));
             // Order is disk entries first, in file enumeration order, then entries from loaded
             // assemblies, whose path is whatever Assembly.Location reports.
@@ -219,8 +216,8 @@ namespace Mirinex.StartupSequenceRunner
                     
                     // vyber lepší: preferuj assembly z runtime adresáře, jinak vyšší verzi
                     var better =
-                        (!byName[name].IsRuntime && runtime) ||                   // dosavadní není z runtime, aktuální ano
-                        (byName[name].IsRuntime == runtime && ver > byName[name].Version);
+                        (!cur.IsRuntime && runtime) ||                   // dosavadní není z runtime, aktuální ano
+                        (cur.IsRuntime == runtime && ver > cur.Version);
 
                     if (better)
                         byName[name] = (ver, p, runtime);
@@ -352,10 +349,9 @@ namespace Mirinex.StartupSequenceRunner
                 {
                     if (attr is T methodAttribute)
                     {
-                        var addt =methodAttribute  as T;
                         // Add would throw ArgumentException if one method carried two instances of
                         // T; StartupSequenceAttribute allows only one per method.
-                        results.Add(method, addt!);
+                        results.Add(method, methodAttribute);
                     }
                 }
             }
