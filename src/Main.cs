@@ -107,7 +107,6 @@ namespace Mirinex.StartupSequenceRunner
                 logger.Debug("Found {methodCount} methods with ControlledStartAttribute in type {typeFullName}.",foundMethods.Count,typeFullName);
                 foreach (KeyValuePair<MemberInfo, StartupSequenceAttribute> el in foundMethods)
                     methodsToRun.TryAdd(el.Key, el.Value);
-                asm = null;
             }
 
             // Setřídit podle priority a spustit

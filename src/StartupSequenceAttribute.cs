@@ -7,7 +7,7 @@ using System;
 namespace Mirinex.StartupSequenceRunner
 {
     /// <summary>
-    /// SPecifies attribute for controlled startup sequence of methods. Those methods should be static. 
+    /// Specifies attribute for controlled startup sequence of methods. Those methods should be static. 
     /// </summary>
     [AttributeUsage(AttributeTargets.Method, Inherited = false, AllowMultiple = false)]
     public sealed class StartupSequenceAttribute : Attribute
@@ -31,7 +31,7 @@ namespace Mirinex.StartupSequenceRunner
         /// <summary>
         /// Priorita volání metody v sekvenci. Metody s vyšší prioritou jsou volány dříve. Obvykle v rozmezí 0 až 100.
         /// </summary>
-        public int Priority { get; init; } = 0;
+        public int Priority { get; init; } = LowPriority;
         /// <summary>
         /// Konstruktor s nastavením priority a textu k logování.
         /// </summary>
@@ -59,9 +59,9 @@ namespace Mirinex.StartupSequenceRunner
         /// </summary>
         public StartupSequenceAttribute()
         {
-            // This matches LowPriority, so a method marked without a priority runs after all
-            // positive priorities, together with others at 0 in discovery order.
-            Priority = 0;
+            // A method marked without a priority runs after all positive priorities, together with
+            // others at 0 in discovery order.
+            Priority = LowPriority;
 
         }
     }
