@@ -1,6 +1,5 @@
 // The one set of marked steps: the runner scans every loaded assembly, so these run in every call.
 using System.Runtime.CompilerServices;
-using Mirinex.StartupSequenceRunner;
 
 namespace Mirinex.StartupSequenceRunner.Tests;
 
